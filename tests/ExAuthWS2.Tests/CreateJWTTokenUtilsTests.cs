@@ -1,0 +1,38 @@
+using Microsoft.IdentityModel.Tokens;
+using System;
+using System.IdentityModel.Tokens.Jwt;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace MIBELOR.OTX.ExAuthWS2.Tests
+{
+    public class CreateJWTTokenUtilsTests
+    {
+        private static readonly string Key = new string('k', 256);
+
+        [Theory]
+        [InlineData("HS256", false, false)]
+        [InlineData("HS512", true, true)]
+        public void GenerateToken_MakesATokenThatValidatesWithTheSameKeyAndAlgorithm(string algorithm, bool useIssuer, bool useAudience)
+        {
+            string token = CreateJWTTokenUtils.GenerateToken(Key, "jdoe", useIssuer, "issuer", useAudience, "audience", "00:05:00", algorithm);
+
+            TokenValidationParameters parameters = new TokenValidationParameters
+            {
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(Key)),
+                ValidAlgorithms = new[] { algorithm },
+                ValidateIssuer = false,
+                ValidateAudience = false,
+            };
+            new JwtSecurityTokenHandler().ValidateToken(token, parameters, out SecurityToken validated);
+
+            JwtSecurityToken jwt = (JwtSecurityToken)validated;
+            Assert.Equal(algorithm, jwt.Header.Alg);
+            Assert.Equal("jdoe", jwt.Subject);
+            Assert.Equal(useIssuer ? "issuer" : null, jwt.Payload.Iss);
+            Assert.Equal(useAudience ? new[] { "audience" } : new string[0], jwt.Audiences.ToArray());
+            Assert.InRange(jwt.ValidTo, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(5));
+        }
+    }
+}
