@@ -9,18 +9,16 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
 {
     public class CreateJWTTokenUtilsTests
     {
-        private static readonly string Key = new string('k', 256);
-
         [Theory]
         [InlineData("HS256", false, false)]
         [InlineData("HS512", true, true)]
         public void GenerateToken_MakesATokenThatValidatesWithTheSameKeyAndAlgorithm(string algorithm, bool useIssuer, bool useAudience)
         {
-            string token = CreateJWTTokenUtils.GenerateToken(Key, "jdoe", useIssuer, "issuer", useAudience, "audience", "00:05:00", algorithm);
+            string token = CreateJWTTokenUtils.GenerateToken(SiteServer.Key, "jdoe", useIssuer, "issuer", useAudience, "audience", "00:05:00", algorithm);
 
             TokenValidationParameters parameters = new TokenValidationParameters
             {
-                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(Key)),
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(SiteServer.Key)),
                 ValidAlgorithms = new[] { algorithm },
                 ValidateIssuer = false,
                 ValidateAudience = false,

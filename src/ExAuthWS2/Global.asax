@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="MIBELOR.OTX.ExAuthWS2.MvcApplication" Language="C#" %>
