@@ -2,12 +2,15 @@
 // A request without credentials gets 401 with a Basic challenge, as IIS challenges with Negotiate;
 // Basic credentials "DOMAIN\user:any password" make the request's user an authenticated WindowsPrincipal
 // named "DOMAIN\user", who is no local administrator. No password is checked.
-// After a request that changed the site's Web.config, the application restarts, as IIS restarts it.
+// After a request that changed the site's Web.config, the application restarts, as IIS restarts it. That request's
+// answer waits until the unload has begun and Mono's server has let go of the old application (DomainUnload), and
+// the unload waits a little for that answer: Mono drops the requests that reach an application while it unloads.
 // The module registers itself from bin/ (no line in Web.config); stubs/run.sh puts it there.
 using System;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
+using System.Threading;
 using System.Web;
 
 [assembly: PreApplicationStartMethod(typeof(WindowsAuthentication.WindowsAuthenticationModule), "Register")]
@@ -19,8 +22,15 @@ namespace WindowsAuthentication
         // The uid of "nobody": the identity's token under Mono, so that the user is no local administrator.
         private const int NobodyUid = 65534;
 
+        private static readonly ManualResetEvent Unloading = new ManualResetEvent(false);
+
         public static void Register()
         {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                Unloading.Set();
+                Thread.Sleep(500);
+            };
             HttpApplication.RegisterModule(typeof(WindowsAuthenticationModule));
         }
 
@@ -40,6 +50,7 @@ namespace WindowsAuthentication
                 if (!File.GetLastWriteTimeUtc(webConfig).Equals(application.Context.Items[this]))
                 {
                     HttpRuntime.UnloadAppDomain();
+                    Unloading.WaitOne(TimeSpan.FromSeconds(10));
                 }
             };
         }

@@ -1,8 +1,6 @@
-using Microsoft.IdentityModel.Tokens;
 using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 namespace MIBELOR.OTX.ExAuthWS2.Tests
@@ -16,16 +14,7 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
         {
             string token = CreateJWTTokenUtils.GenerateToken(SiteServer.Key, "jdoe", useIssuer, "issuer", useAudience, "audience", "00:05:00", algorithm);
 
-            TokenValidationParameters parameters = new TokenValidationParameters
-            {
-                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(SiteServer.Key)),
-                ValidAlgorithms = new[] { algorithm },
-                ValidateIssuer = false,
-                ValidateAudience = false,
-            };
-            new JwtSecurityTokenHandler().ValidateToken(token, parameters, out SecurityToken validated);
-
-            JwtSecurityToken jwt = (JwtSecurityToken)validated;
+            JwtSecurityToken jwt = SiteServer.Validate(token, algorithm);
             Assert.Equal(algorithm, jwt.Header.Alg);
             Assert.Equal("jdoe", jwt.Subject);
             Assert.Equal(useIssuer ? "issuer" : null, jwt.Payload.Iss);

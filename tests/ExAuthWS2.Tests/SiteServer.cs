@@ -20,11 +20,11 @@ using Xunit;
 namespace MIBELOR.OTX.ExAuthWS2.Tests
 {
     /// <summary>
-    /// Serves a copy of the built site through stubs/run.sh on a free loopback port, with the given settings, until disposed.
+    /// Serves the site through stubs/run.sh from a temporary folder on a free loopback port, with the given settings, until disposed.
     /// </summary>
     public sealed class SiteServer : IDisposable
     {
-        public const string Key = "kkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkkk";
+        public static readonly string Key = new string('k', 256);
 
         private readonly Process process;
         private readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
@@ -38,8 +38,15 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
             }
 
             this.SiteDirectory = Path.Combine(Path.GetTempPath(), "ExAuthWS2-" + Guid.NewGuid().ToString("N"));
-            Process.Start("cp", $"-r \"{Path.Combine(root, "src", "ExAuthWS2")}\" \"{this.SiteDirectory}\"").WaitForExit();
-            this.SetSettings(new[] { "RedirectURLBase", "http://app.example/base", "Key", Key }.Concat(settings).ToArray());
+            Directory.CreateDirectory(this.SiteDirectory);
+            XDocument config = XDocument.Load(Path.Combine(root, "src", "ExAuthWS2", "Web.config"));
+            settings = new[] { "RedirectURLBase", "http://app.example/base", "Key", Key }.Concat(settings).ToArray();
+            for (int i = 0; i < settings.Length; i += 2)
+            {
+                config.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
+            }
+
+            config.Save(Path.Combine(this.SiteDirectory, "Web.config"));
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -58,21 +65,6 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
 
         public string WebConfig => File.ReadAllText(Path.Combine(this.SiteDirectory, "Web.config"));
 
-        /// <summary>
-        /// Writes the given key-value pairs into the appSettings of the copy's Web.config.
-        /// </summary>
-        public void SetSettings(params string[] settings)
-        {
-            string path = Path.Combine(this.SiteDirectory, "Web.config");
-            XDocument config = XDocument.Load(path);
-            for (int i = 0; i < settings.Length; i += 2)
-            {
-                config.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
-            }
-
-            config.Save(path);
-        }
-
         public HttpResponseMessage Get(string path, string user = @"CORP\jdoe")
         {
             return this.Send(new HttpRequestMessage(HttpMethod.Get, path), user);
@@ -84,12 +76,16 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
         }
 
         /// <summary>
-        /// Reads the token from the parameter of a redirect's location and validates it with <see cref="Key"/> and the algorithm.
+        /// Reads the token of a redirect's location and validates it with <see cref="Key"/> and the algorithm.
         /// </summary>
         public static JwtSecurityToken ReadToken(HttpResponseMessage response, string parameter = "token", string algorithm = "HS256")
         {
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
-            string token = Regex.Match(response.Headers.Location.OriginalString, $"[?&]{parameter}=([^&#]+)").Groups[1].Value;
+            return Validate(Regex.Match(response.Headers.Location.OriginalString, $"[?&]{parameter}=([^&#]+)").Groups[1].Value, algorithm);
+        }
+
+        public static JwtSecurityToken Validate(string token, string algorithm)
+        {
             TokenValidationParameters parameters = new TokenValidationParameters
             {
                 IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(Key)),
