@@ -55,5 +55,22 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
                 Assert.Equal("http://other.example/", response.Headers.Location.GetLeftPart(UriPartial.Path));
             }
         }
+
+        [Fact]
+        public void Info_ShowsTheSignedInUserAndTheDirectoryDetails()
+        {
+            using (SiteServer site = new SiteServer())
+            {
+                string page = site.Get("/Home/Info").Content.ReadAsStringAsync().Result;
+
+                Assert.Contains(@"CORP\jdoe", page);
+                Assert.Matches(@"AuthenticationType</div>\s*<div class=""display-field"">Basic<", page);
+                Assert.Matches(@"IsAuthenticated</div>\s*<div class=""display-field""><input checked=""checked""", page);
+                Assert.Contains("John Doe", page);
+                Assert.Contains("john.doe@corp.example", page);
+                Assert.Contains("S-1-5-21-1004336348-1177238915-682003330-1105", page);
+                Assert.Matches(@"DomainName</div>\s*<div class=""display-field"">CORP<", page);
+            }
+        }
     }
 }
