@@ -35,7 +35,7 @@ namespace MIBELOR.OTX.ExAuthWS2
             using (Log.Logger.TraceMethodCall())
             {
                 return (this.PermitLocalhost && httpContext.Request.IsLocal)
-                    || (this.PermitLocalAdmin && httpContext.User != null && httpContext.User.IsInRole(@"BUILTIN\Administrators"));
+                    || (this.PermitLocalAdmin && httpContext.User.IsInRole(@"BUILTIN\Administrators"));
             }
         }
 
