@@ -21,7 +21,7 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
         }
 
         [Fact]
-        public void Index_ChallengesAnonymousUsers_FollowsRedirectsOnTheBaseHostOnly_AndKeepsUnknownLoginNames()
+        public void Index_ChallengesAnonymousUsers_FollowsAbsoluteRedirectsOnTheBaseHostOnly_AndKeepsUnknownLoginNames()
         {
             using (SiteServer site = new SiteServer())
             {
@@ -35,6 +35,9 @@ namespace MIBELOR.OTX.ExAuthWS2.Tests
 
                 HttpResponseMessage otherHost = site.Get("/?redirect=" + Uri.EscapeDataString("http://other.example/"));
                 Assert.Equal("http://app.example/base", otherHost.Headers.Location.GetLeftPart(UriPartial.Path));
+
+                HttpResponseMessage relative = site.Get("/?redirect=page");
+                Assert.Equal("http://app.example/base", relative.Headers.Location.GetLeftPart(UriPartial.Path));
 
                 HttpResponseMessage fragment = site.Get("/?redirect=" + Uri.EscapeDataString("http://app.example/page#/view"));
                 SiteServer.ReadToken(fragment);

@@ -63,7 +63,7 @@ namespace MIBELOR.OTX.ExAuthWS2.Controllers
                 Uri baseUri = new Uri(appSettings.BaseUri);
                 if (Uri.TryCreate(parameters[appSettings.RedirectParameter], UriKind.RelativeOrAbsolute, out redirectUri))
                 {
-                    if (redirectUri.Scheme == Uri.UriSchemeHttp || redirectUri.Scheme == Uri.UriSchemeHttps)
+                    if (redirectUri.IsAbsoluteUri && (redirectUri.Scheme == Uri.UriSchemeHttp || redirectUri.Scheme == Uri.UriSchemeHttps))
                     {
                         if (appSettings.AcceptAll)
                         {
