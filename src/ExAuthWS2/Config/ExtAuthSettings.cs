@@ -14,7 +14,7 @@ namespace MIBELOR.OTX.ExAuthWS2.Config
 		private const string SETTING_URI_BASE = "RedirectURLBase";
         private const string SETTING_ACCEPT_ALL = "AcceptAllRedirects";
         private const string SETTING_KEY = "Key";
-        private const string SETTING_SIGNIN_ALG = "SigningAlg";
+        private const string SETTING_SIGNING_ALG = "SigningAlg";
         private const string SETTING_ISSUER = "Issuer";
         private const string SETTING_AUDIENCE = "Audience";
         private const string SETTING_PARAM_TOKEN = "ParamToken";
@@ -70,7 +70,7 @@ namespace MIBELOR.OTX.ExAuthWS2.Config
                     BaseUri = WebConfigurationManager.AppSettings[SETTING_URI_BASE],
                     AcceptAll = WebConfigurationManager.AppSettings[SETTING_ACCEPT_ALL],
                     Key = WebConfigurationManager.AppSettings[SETTING_KEY],
-                    SigningAlgorithm = WebConfigurationManager.AppSettings[SETTING_SIGNIN_ALG],
+                    SigningAlgorithm = WebConfigurationManager.AppSettings[SETTING_SIGNING_ALG],
                     Issuer = WebConfigurationManager.AppSettings[SETTING_ISSUER],
                     Audience = WebConfigurationManager.AppSettings[SETTING_AUDIENCE],
                     TokenParameter = WebConfigurationManager.AppSettings[SETTING_PARAM_TOKEN],
@@ -162,13 +162,13 @@ namespace MIBELOR.OTX.ExAuthWS2.Config
                     configuration.AppSettings.Settings[SETTING_KEY].Value = this.Key;
                 }
 
-                if (configuration.AppSettings.Settings[SETTING_SIGNIN_ALG] == null)
+                if (configuration.AppSettings.Settings[SETTING_SIGNING_ALG] == null)
                 {
-                    configuration.AppSettings.Settings.Add(SETTING_SIGNIN_ALG, this.SigningAlgorithm);
+                    configuration.AppSettings.Settings.Add(SETTING_SIGNING_ALG, this.SigningAlgorithm);
                 }
                 else
                 {
-                    configuration.AppSettings.Settings[SETTING_SIGNIN_ALG].Value = this.SigningAlgorithm;
+                    configuration.AppSettings.Settings[SETTING_SIGNING_ALG].Value = this.SigningAlgorithm;
                 }
 
                 if (configuration.AppSettings.Settings[SETTING_ISSUER] == null)
